@@ -34,51 +34,6 @@ namespace NVCleanstall
             components = LoadComponents(source);
         }
 
-        private class DriverFile
-        {
-            public string name;
-            public long size;
-
-            private DriverFile() { }
-
-            public static DriverFile[] FromJson(string json)
-            {
-                var jFiles = JObject.Parse(json)["files"].Children().ToList();
-                var files = new List<DriverFile>();
-                foreach (var jFile in jFiles)
-                {
-                    DriverFile file = new DriverFile();
-                    file.name = jFile[0].ToString();
-                    file.size = int.Parse(jFile[1].ToString());
-                    files.Add(file);
-                }
-                return files.ToArray();
-            }
-
-            public static DriverFile[] FromDisk(string folder)
-            {
-                var allFiles = new DirectoryInfo(folder).GetFiles("*", SearchOption.AllDirectories);
-                List<DriverFile> driverFiles = new List<DriverFile>();
-                foreach (var f in allFiles)
-                {
-                    DriverFile file = new DriverFile();
-                    string path = f.FullName.Replace(folder + "\\", "");
-                    path = path.Replace("\\", "/");
-                    file.name = path;
-                    file.size = f.Length;
-                    driverFiles.Add(file);
-                }
-                return driverFiles.ToArray();
-            }
-
-            public override string ToString()
-            {
-                return name;
-            }
-        }
-
-
-
         public void SetComponentsToInstall(InstallableComponent[] components)
         {
             componentsToInstall = components;

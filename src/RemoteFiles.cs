@@ -10,7 +10,8 @@ namespace NVCleanstall
 {
     public static class RemoteFiles
     {
-        const string baseUrl = "http://downloads.example/";
+        // DOWNLOAD_SERVER points the program at another server, such as a local stand-in.
+        static readonly string baseUrl = Environment.GetEnvironmentVariable("DOWNLOAD_SERVER") ?? "http://downloads.example/";
         static readonly HttpClient client;
         static RemoteFiles()
         {
