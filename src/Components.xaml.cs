@@ -269,8 +269,12 @@ namespace NVCleanstall
 
         public override void ButtonNext_Click()
         {
-            // The selection is collected before validation, so components ticked by
-            // FixDependencies are not in this array.
+            // Validation may show a modal dialog and change checkboxes; Cancel keeps the user on
+            // this page.
+            if (!ValidateDependencies()) {
+                return;
+            }
+
             List<InstallableComponent> selectedComponents = new List<InstallableComponent>();
             foreach (object obj in items) {
                 if (obj is string) {
@@ -280,12 +284,6 @@ namespace NVCleanstall
                 if (item.IsChecked) {
                     selectedComponents.Add(item.Data);
                 }
-            }
-
-            // Validation may show a modal dialog and change checkboxes; Cancel keeps the user on
-            // this page.
-            if (!ValidateDependencies()) {
-                return;
             }
 
             // Prepare reads the chosen components from the driver, so they must be set before

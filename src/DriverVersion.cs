@@ -32,15 +32,16 @@ namespace NVCleanstall
 
         #region Operators
         /// <summary>
-        /// Sorts newer versions first; version strings are compared as text, so "99.0" sorts after
-        /// "100.0". Equal versions fall back to ascending key.
+        /// Sorts newer versions first; the numbers of the versions are compared, so "100.0" sorts
+        /// before "99.0". Equal versions fall back to ascending key.
         /// </summary>
         public int CompareTo(DriverVersion b)
         {
             // By default, this function compares two drivers and finds which one is the latest.
 
-            if (version != b.version) {
-                return b.version.CompareTo(version);
+            int newer = new Version(b.version).CompareTo(new Version(version));
+            if (newer != 0) {
+                return newer;
             }
             return key.CompareTo(b.key);
         }
