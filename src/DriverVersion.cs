@@ -39,7 +39,7 @@ namespace NVCleanstall
         {
             // By default, this function compares two drivers and finds which one is the latest.
 
-            int newer = new Version(b.version).CompareTo(new Version(version));
+            int newer = new System.Version(b.version).CompareTo(new System.Version(version));
             if (newer != 0) {
                 return newer;
             }
