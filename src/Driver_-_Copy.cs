@@ -94,6 +94,7 @@ namespace NVCleanstall
                 // The entry is only peeked so a failed copy stays at the head and Retry copies it
                 // again.
                 queue.TryPeek(out currentEntry);
+                long bytesCopiedBefore = bytesCopied;
                 try {
                     queue.Copy(currentEntry, workDir, cancel, progressFunc).Wait();
                     queue.TryDequeue(out currentEntry);
@@ -102,6 +103,8 @@ namespace NVCleanstall
                     // Wait wraps failures in AggregateException, so the message comes from the
                     // inner exception.
                     Exception ex = e.InnerException;
+                    // The failed attempt's bytes are not counted, so Retry counts the file once.
+                    bytesCopied = bytesCopiedBefore;
                     var result = MessageBox.Show("Copy failed for " + currentEntry.Name + "\n" + ex.Message, "Error", MessageBoxButtons.RetryCancel, MessageBoxIcon.Error);
                     if (result == DialogResult.Cancel) {
                         ViewModel.GetInstance().Cancel();

@@ -65,9 +65,9 @@ namespace NVCleanstall
                 packages[dir_parts[0]] = true;
             }
 
-            var sortedComponents = InstallableComponent.SortComponents(ParseComponents(packages.Keys.ToArray()));
+            var sortedComponents = InstallableComponent.SortComponents(ParseComponents(packages.Keys.ToArray()).ToList());
 
-            return sortedComponents;
+            return sortedComponents.ToArray();
         }
 
         protected InstallableComponent[] ParseComponents(string[] directories)
@@ -166,7 +166,7 @@ namespace NVCleanstall
                                             try
                                             {
                                                 queue.Copy(file, @dst).Wait();
-                                                bytesCopied += file.Size;
+                                                Interlocked.Add(ref bytesCopied, file.Size);
                                                 double speed = ((((double)bytesCopied) / ((double)timer.ElapsedMilliseconds)) * 1000) / 1024;
                                                 string message = $"Copying installer files {speed:n0} KB/s \n{file.Name}";
                                                 progress(message, (100.0 / bytesToCopy) * bytesCopied, cts);
@@ -217,7 +217,7 @@ namespace NVCleanstall
 
                 Process p = Execute(GetWorkDir() + "\\setup.exe", "");
 
-                IntPtr ptr = FindWindowWait(null, "NVIDIA Installer", 0);
+                IntPtr ptr = FindWindowWait(null, "NVIDIA Installer", 30000);
 
                 progress("Waiting for install to finish", -1, null);
 

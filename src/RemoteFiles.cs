@@ -22,6 +22,7 @@ namespace NVCleanstall
         static public string Get(string url)
         {
             var response = client.GetAsync(baseUrl + url).Result;
+            response.EnsureSuccessStatusCode();
             byte[] data = response.Content.ReadAsByteArrayAsync().Result;
             return System.Text.Encoding.UTF8.GetString(data, 0, data.Length);
         }
@@ -44,7 +45,7 @@ namespace NVCleanstall
 
         public static List<DriverVersion> LoadDriverVersions()
         {
-            var versions = JsonConvert.DeserializeObject<List<DriverVersion>>(RemoteFiles.Get("/index.json"));
+            var versions = JsonConvert.DeserializeObject<List<DriverVersion>>(RemoteFiles.Get("index.json"));
             versions.Sort();
             return versions;
         }
