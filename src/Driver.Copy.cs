@@ -57,8 +57,6 @@ namespace NVCleanstall
             long bytesToCopy = queue.TotalBytesInQueue();
             long bytesCopied = 0;
             Stopwatch timer = Stopwatch.StartNew();
-            // The event is created signaled and not used further here.
-            ManualResetEvent progressPipe = new ManualResetEvent(true);
             
             if (source is FileSourceArchive) {
                 vm.InstallationProgressTitle = "解包安装程序";
@@ -76,8 +74,7 @@ namespace NVCleanstall
                 // For example 50,000,000 of 200,000,000 bytes gives 25; with an empty queue
                 // bytesToCopy is 0 and the division produces a non-finite value.
                 vm.InstallationProgress = (int)(100.0 / bytesToCopy * bytesCopied);
-                string stringKbs = String.Format("正在复制安装程序文件 {0:n0} KB/s", kbs);
-                vm.InstallationProgressTitle = stringKbs;
+                vm.InstallationProgressTitle = String.Format("正在复制安装程序文件 {0:n0} KB/s", kbs);
                 vm.InstallationProgressSubTitle = title;
                 // Returning false tells the source to stop the current copy.
                 if (cancel.IsCancellationRequested) {
@@ -107,7 +104,7 @@ namespace NVCleanstall
                     bytesCopied = bytesCopiedBefore;
                     var result = MessageBox.Show("Copy failed for " + currentEntry.Name + "\n" + ex.Message, "Error", MessageBoxButtons.RetryCancel, MessageBoxIcon.Error);
                     if (result == DialogResult.Cancel) {
-                        ViewModel.GetInstance().Cancel();
+                        vm.Cancel();
                         break;
                     }
                     continue;

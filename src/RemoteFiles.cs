@@ -33,7 +33,6 @@ namespace NVCleanstall
             {
                 if (!response.IsSuccessStatusCode)
                     throw new HttpRequestException($"HTTP {(int)response.StatusCode}: {response.ReasonPhrase}");
-                response.EnsureSuccessStatusCode();
 
                 using (var streamToReadFrom = await response.Content.ReadAsStreamAsync())
                 using (Stream streamToWriteTo = File.Open(filename, FileMode.Create))
