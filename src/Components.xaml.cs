@@ -104,13 +104,13 @@ namespace NVCleanstall
         /// </summary>
         void ButtonMinimum_Click(object sender, RoutedEventArgs e)
         {
-            List<string> recommended = new List<string>() { "Display.Driver" };
+            List<string> minimum = new List<string>() { "Display.Driver" };
             foreach (object obj in items) {
                 if (obj is string) {
                     continue;
                 }
                 ComponentListboxItem item = obj as ComponentListboxItem;
-                if (recommended.IndexOf(item.Data.Info.Name) != -1) {
+                if (minimum.IndexOf(item.Data.Info.Name) != -1) {
                     item.IsChecked = true;
                 } else {
                     item.IsChecked = false;

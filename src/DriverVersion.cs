@@ -47,7 +47,7 @@ namespace NVCleanstall
         }
         #endregion
 
-        #region GrammarFunctions
+        #region Formatting
         public override string ToString()
         {
             return key;

@@ -101,7 +101,7 @@ namespace NVCleanstall
             Directory.Delete(GetWorkDir(), true);
         }
 
-        private void AddFilesRegex(CopyQueue queue, string pattern)
+        private void AddFiles(CopyQueue queue, string pattern)
         {
             GlobOptions globOptions = new GlobOptions();
             // We have to use files with the correct case:
@@ -119,21 +119,21 @@ namespace NVCleanstall
             CopyQueue queue = new CopyQueue(this.source);
 
             // Add the stuff we always need:
-            AddFilesRegex(queue, "NVI2/*");
-            AddFilesRegex(queue, "EULA.txt");
-            AddFilesRegex(queue, "license.txt");
-            AddFilesRegex(queue, "ListDevices.txt");
-            AddFilesRegex(queue, "setup.cfg");
-            AddFilesRegex(queue, "setup.exe");
-            AddFilesRegex(queue, "GFExperience/EULA.txt");
-            AddFilesRegex(queue, "GFExperience/EULA.html");
-            AddFilesRegex(queue, "GFExperience/locales/*");
-            AddFilesRegex(queue, "GFExperience/PrivacyPolicy/*");
-            AddFilesRegex(queue, "GFExperience/FunctionalConsent_*");
+            AddFiles(queue, "NVI2/*");
+            AddFiles(queue, "EULA.txt");
+            AddFiles(queue, "license.txt");
+            AddFiles(queue, "ListDevices.txt");
+            AddFiles(queue, "setup.cfg");
+            AddFiles(queue, "setup.exe");
+            AddFiles(queue, "GFExperience/EULA.txt");
+            AddFiles(queue, "GFExperience/EULA.html");
+            AddFiles(queue, "GFExperience/locales/*");
+            AddFiles(queue, "GFExperience/PrivacyPolicy/*");
+            AddFiles(queue, "GFExperience/FunctionalConsent_*");
 
             foreach (var component in componentsToInstall)
             {
-                AddFilesRegex(queue, component.Info.Name + "/**/*");
+                AddFiles(queue, component.Info.Name + "/**/*");
             }
 
             return queue;
@@ -167,7 +167,7 @@ namespace NVCleanstall
                                             {
                                                 queue.Copy(file, @dst).Wait();
                                                 Interlocked.Add(ref bytesCopied, file.Size);
-                                                double speed = ((((double)bytesCopied) / ((double)timer.ElapsedMilliseconds)) * 1000) / 1024;
+                                                double speed = (double)bytesCopied / timer.ElapsedMilliseconds * 1000 / 1024;
                                                 string message = $"Copying installer files {speed:n0} KB/s \n{file.Name}";
                                                 progress(message, (100.0 / bytesToCopy) * bytesCopied, cts);
                                             }
