@@ -69,7 +69,7 @@ namespace NVCleanstall
                     Required = false,
                     IsGfeComponent = false,
                     IsUnknownComponent = true,
-                    Dependencies = new List<COMPONENT_INFO>().ToArray(),
+                    Dependencies = new COMPONENT_INFO[0],
             };
             }
             // Each known package must have description and title elements, otherwise this throws.
